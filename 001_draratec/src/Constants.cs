@@ -4,7 +4,7 @@ namespace draratec {
     public static class Constants {
         public static readonly string SHORT_URL = "game-link.example";
 
-        public static readonly string BACKEND_URL = "http://game-backend.example";
+        public static readonly string BACKEND_URL = System.Environment.GetEnvironmentVariable("BACKEND_URL") ?? "http://game-backend.example";
         public const string VERSION = "4.0.7";
 
         /// <summary>

@@ -38,7 +38,7 @@ namespace draratec.Services
             // Message
             socket.On("message", (response) =>
             {
-                String message = response.ToString();
+                String message = response.GetValue<string>();
                 // Raised without a null check, so a message arriving before anyone subscribes
                 // throws inside the socket callback.
                 OnMessageHandler(this, message);

@@ -1,6 +1,7 @@
 using SocketIOClient;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text.Json;
 
 namespace draratec.Services
@@ -79,7 +80,7 @@ namespace draratec.Services
         {
             string tokenKeyValue = "";
             // On a missing key the out parameter is set to null, overwriting the empty default.
-            this.socket.Options.Query.TryGetValue("token", out tokenKeyValue);
+            this.socket.Options.Query.ToDictionary(x => x.Key, x => x.Value).TryGetValue("token", out tokenKeyValue);
             return tokenKeyValue;
         }
 
