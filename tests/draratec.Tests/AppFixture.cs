@@ -55,6 +55,13 @@ namespace draratec.Tests
         public string Url => "http://127.0.0.1:" + Port;
 
         /// <summary>
+        /// The server's lines for messages it took from the app's socket as it is now.
+        /// </summary>
+        public string[] FromApp => ServerLog.Where(l => l.Contains(" <- " + App.Socket.GetUserId() + " ")).ToArray();
+
+        public Task WaitForApp(string fragment, int seconds = 15, int since = 0) => Ui.WaitUntil(() => FromApp.Skip(since).Any(l => l.Contains(fragment)), seconds);
+
+        /// <summary>
         /// Starts the stand-in server, or restarts it on the same port with a minimum version.
         /// </summary>
         public void StartServer(string minVersionAndroid)

@@ -71,9 +71,9 @@ namespace draratec.Tests
             Forms.AnswerPrompt = prompt ?? Forms.DefaultPromptAnswer;
         }
 
-        public static async Task Home()
+        public static async Task Home(Dictionary<string, bool> alerts = null)
         {
-            Answer(new Dictionary<string, bool>());
+            Answer(alerts ?? new Dictionary<string, bool>());
             await On(() => Application.Current.MainPage = new NavigationPage(new Pages.HomePage()));
         }
     }

@@ -129,7 +129,7 @@ namespace draratec.Services
         public void EmitMessage(Message message)
         {
             // Not awaited, so a failed send is never observed by the caller.
-            socket.EmitAsync("message", JsonSerializer.Serialize(message));
+            socket.EmitAsync("message", JsonSerializer.Serialize(message, message.GetType()));
         }
 
         // Break connection to socket
