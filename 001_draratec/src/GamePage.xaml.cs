@@ -123,6 +123,7 @@ namespace draratec
                 if (isTutorial)
                 {
                     compName = "Tutorial";
+                    skipButton.IsVisible = true;
                 }
                 else
                 {
@@ -2498,6 +2499,10 @@ namespace draratec
             var analytics_ = DependencyService.Get<IFirebaseAnalyticsService>();
             analytics_?.LogEvent("draratec_skiptutorial_clicked");
 
+            // Leaves the tutorial's game as Next and Back leave theirs, so no serve or swing goes on
+            // behind PlayersPage.
+            state = string.Empty;
+            CancelAllTimers();
             SkipTutorial();
         }
 

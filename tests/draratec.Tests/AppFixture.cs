@@ -9,6 +9,7 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using draratec.Droid;
+using draratec.Pages;
 using draratec.Services;
 using Xamarin.Forms;
 using Xunit;
@@ -94,6 +95,32 @@ namespace draratec.Tests
         {
             using (var http = new System.Net.Http.HttpClient())
                 return await http.GetStringAsync(Url + "/code");
+        }
+
+        /// <summary>
+        /// From home, taps Play, types the code and taps Join.
+        /// </summary>
+        public async Task<ConnectionPage> EnterCode(string code)
+        {
+            await Ui.Tap(await Ui.WaitForPage<HomePage>(), "Play");
+            var connection = await Ui.WaitForPage<ConnectionPage>();
+            await Ui.On(() => Ui.Named<Entry>(connection, "codeEntry").Text = code);
+            await Ui.Tap(connection, "Join");
+            return connection;
+        }
+
+        /// <summary>
+        /// A named, aged player joins a new room with its code and lands on PlayersPage.
+        /// </summary>
+        public async Task<PlayersPage> ToPlayers(bool tutorial)
+        {
+            await Ui.Home();
+            Settings.PlayerName = "Ann";
+            Settings.IsOver13 = "yes";
+            Settings.HasTutorial = tutorial;
+            Settings.InvitedRoomId = string.Empty;
+            await EnterCode(await NewCode());
+            return await Ui.WaitForPage<PlayersPage>();
         }
 
         public void Dispose()

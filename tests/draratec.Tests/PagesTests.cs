@@ -22,32 +22,6 @@ namespace draratec.Tests
 
         public PagesTests(AppFixture app) => this.app = app;
 
-        /// <summary>
-        /// From home, taps Play, types the code and taps Join.
-        /// </summary>
-        async Task<ConnectionPage> EnterCode(string code)
-        {
-            await Ui.Tap(await Ui.WaitForPage<HomePage>(), "Play");
-            var connection = await Ui.WaitForPage<ConnectionPage>();
-            await Ui.On(() => Ui.Named<Entry>(connection, "codeEntry").Text = code);
-            await Ui.Tap(connection, "Join");
-            return connection;
-        }
-
-        /// <summary>
-        /// A named, aged player joins a new room with its code and lands on PlayersPage.
-        /// </summary>
-        async Task<PlayersPage> ToPlayers(bool tutorial)
-        {
-            await Ui.Home();
-            Settings.PlayerName = "Ann";
-            Settings.IsOver13 = "yes";
-            Settings.HasTutorial = tutorial;
-            Settings.InvitedRoomId = string.Empty;
-            await EnterCode(await app.NewCode());
-            return await Ui.WaitForPage<PlayersPage>();
-        }
-
         static Task<bool> Visible(Page page, string name) => Ui.On(() => Ui.Named<VisualElement>(page, name).IsVisible);
 
         [Fact]
@@ -153,7 +127,7 @@ namespace draratec.Tests
             await Ui.Home();
             Settings.PlayerName = null;
             string code = await app.NewCode();
-            await EnterCode(code);
+            await app.EnterCode(code);
             await Ui.WaitForPage<NamePage>();
             Assert.Contains(app.ServerLog, l => l.Contains("ChatCode") && l.Contains("\"code\":\"" + code + "\""));
             Assert.Contains(app.ServerLog, l => l.Contains("\"roomId\":\"" + Settings.RoomId + "\",\"status\":2"));
@@ -161,12 +135,12 @@ namespace draratec.Tests
             await Ui.Home();
             Settings.PlayerName = "Ann";
             Settings.IsOver13 = "";
-            await EnterCode(await app.NewCode());
+            await app.EnterCode(await app.NewCode());
             await Ui.WaitForPage<AgePage>();
 
             await Ui.Home();
             Settings.IsOver13 = "no";
-            await EnterCode(await app.NewCode());
+            await app.EnterCode(await app.NewCode());
             await Ui.WaitForPage<PlayersPage>();
         }
 
@@ -174,7 +148,7 @@ namespace draratec.Tests
         public async Task UnknownCodeAndStartedMatchAreRefused()
         {
             await Ui.Home();
-            await EnterCode("0");
+            await app.EnterCode("0");
             await Ui.WaitUntil(() => Forms.Shown.Contains("Not found"));
 
             string code = await app.NewCode();
@@ -184,7 +158,7 @@ namespace draratec.Tests
             await screen.Send(new GameConfig { RoomId = room });
             await Task.Delay(300);
             await Ui.Home();
-            await EnterCode(code);
+            await app.EnterCode(code);
             await Ui.WaitUntil(() => Forms.Shown.Contains("Forbidden"));
             Assert.IsType<ConnectionPage>(await Ui.On(() => Ui.Top()));
         }
@@ -236,11 +210,12 @@ namespace draratec.Tests
             await Ui.Home();
             Settings.PlayerName = "Ann";
             Settings.IsOver13 = "yes";
-            var connection = await EnterCode(code);
+            var connection = await app.EnterCode(code);
             await Ui.WaitUntil(() => Forms.Shown.Contains("Joined"));
             await Ui.WaitUntil(() => Ui.Named<Button>(connection, "noScreen").IsVisible);
             Assert.Equal(room, Settings.InvitedRoomId);
 
+            int sent = app.FromApp.Length;
             await Ui.Tap(connection, "Play without a screen");
             await Ui.WaitForPage<PlayersPage>();
             Assert.Contains("draratec_go_with_qr_code_scan", app.Analytics.Events);
@@ -249,6 +224,7 @@ namespace draratec.Tests
             var game = await Ui.WaitForPage<GamePage>(20);
             Assert.Equal(("client", room), (Settings.Role, Settings.RoomId));
             await friend.WaitFor("ChatStatus", m => m.GetProperty("status").GetInt32() == (int)Status.Found);
+            await app.WaitForApp("\"status\":11", 15, sent);
             Ui.Answer(new Dictionary<string, bool> { { "Exit", true } });
             await Ui.Back(game);
             await Ui.WaitForPage<HomePage>();
@@ -260,7 +236,7 @@ namespace draratec.Tests
             await Ui.Home();
             Settings.PlayerName = null;
             Settings.IsOver13 = "yes";
-            await EnterCode(await app.NewCode());
+            await app.EnterCode(await app.NewCode());
             var name = await Ui.WaitForPage<NamePage>();
             string room = Settings.RoomId;
 
@@ -288,7 +264,7 @@ namespace draratec.Tests
                 await Ui.Home();
                 Settings.PlayerName = "Ann";
                 Settings.IsOver13 = "";
-                await EnterCode(await app.NewCode());
+                await app.EnterCode(await app.NewCode());
                 var age = await Ui.WaitForPage<AgePage>();
                 await Ui.Tap(age, bracket);
                 await Ui.WaitForPage<PlayersPage>();
@@ -300,29 +276,31 @@ namespace draratec.Tests
         public async Task PlayersShowsButtonsByTutorialRoomAndInvite()
         {
             Settings.IsPlayerServes = false;
-            var players = await ToPlayers(tutorial: true);
+            var players = await app.ToPlayers(tutorial: true);
             Assert.Equal(new[] { true, false, false, false }, new[] { await Visible(players, "tutorialButton"), await Visible(players, "botButton"), await Visible(players, "shareButton"), await Visible(players, "lookButton") });
             Assert.False(Settings.IsPlayerServes);
 
-            players = await ToPlayers(tutorial: false);
+            players = await app.ToPlayers(tutorial: false);
             Assert.Equal(new[] { false, true, true, true, true }, new[] { await Visible(players, "tutorialButton"), await Visible(players, "botButton"), await Visible(players, "shareButton"), await Visible(players, "lookButton"), await Visible(players, "cancelButton") });
             Assert.True(Settings.IsPlayerServes);
 
             Settings.RoomId = string.Empty;
             Settings.InvitedRoomId = "invited";
             Settings.HasTutorial = true;
+            int sent = app.FromApp.Length;
             players = await Ui.On(() => new PlayersPage());
             Assert.Equal(new[] { false, false, false, true, false }, new[] { await Visible(players, "tutorialButton"), await Visible(players, "botButton"), await Visible(players, "shareButton"), await Visible(players, "lookButton"), await Visible(players, "cancelButton") });
             Assert.False(Settings.IsPlayerServes);
             await Ui.On(() => Ui.Button(players, "Cancel").SendClicked());
             Settings.InvitedRoomId = string.Empty;
+            await app.WaitForApp("\"status\":11", 15, sent);
         }
 
         [Fact]
         public async Task SingleOpensTheGameOfTheCurrentRound()
         {
             Settings.Round = 2;
-            var players = await ToPlayers(tutorial: false);
+            var players = await app.ToPlayers(tutorial: false);
             await Ui.Tap(players, "Single");
             var game = await Ui.WaitForPage<GamePage>();
             await Ui.WaitUntil(() => Ui.Named<Label>(game, "compNameText").Text == Constants.ROUND_CONFIGS[2].CompName);
@@ -334,7 +312,7 @@ namespace draratec.Tests
         [Fact]
         public async Task MultiplayerPairsWithAnotherLooker()
         {
-            var players = await ToPlayers(tutorial: false);
+            var players = await app.ToPlayers(tutorial: false);
             int sent = app.FromApp.Length;
             await Ui.Tap(players, "Multiplayer");
             await app.WaitForApp("\"roomId\":null,\"status\":10", since: sent);
@@ -343,7 +321,10 @@ namespace draratec.Tests
 
             var game = await Ui.WaitForPage<GamePage>();
             Assert.Equal(("private", "server"), (Settings.GameMode, Settings.Role));
+            await app.WaitForApp("\"status\":11", 15, sent);
             Assert.Equal((await other.WaitFor("ChatStatus")).GetProperty("roomId").GetString(), Settings.RoomId);
+            // The host's match starts 6 s after the page opens, and leaving before that does not stop it.
+            await other.WaitFor("GameConfig");
             Ui.Answer(new Dictionary<string, bool> { { "Exit", true } });
             await Ui.Back(game);
             await Ui.WaitForPage<HomePage>();
@@ -353,7 +334,7 @@ namespace draratec.Tests
         [Fact]
         public async Task LookingEndsWithUnlookOnCancelOrAfterFiveTries()
         {
-            var players = await ToPlayers(tutorial: false);
+            var players = await app.ToPlayers(tutorial: false);
             await Ui.Tap(players, "Multiplayer");
             Assert.False(await Visible(players, "buttons"));
             int sent = app.FromApp.Length;
@@ -374,7 +355,7 @@ namespace draratec.Tests
         [Fact]
         public async Task WithFriendSharesTheLinkAndLooksInTheRoom()
         {
-            var players = await ToPlayers(tutorial: false);
+            var players = await app.ToPlayers(tutorial: false);
             string code = Settings.ChatCode;
             await Ui.Tap(players, "With friend");
             await Ui.WaitUntil(() => DeviceRequests.Log.Contains("[share] Play Ping Pong 5D with Ann https://pingpong.example?c=" + code));

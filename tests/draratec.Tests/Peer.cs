@@ -31,12 +31,12 @@ namespace draratec.Tests
 
         public Task Send(object message) => socket.EmitAsync("message", JsonSerializer.Serialize(message));
 
-        public async Task<JsonElement> WaitFor(string typeName, Func<JsonElement, bool> match = null, int seconds = 20)
+        public async Task<JsonElement> WaitFor(string typeName, Func<JsonElement, bool> match = null, int seconds = 20, int since = 0)
         {
             var end = DateTime.UtcNow.AddSeconds(seconds);
             while (DateTime.UtcNow < end)
             {
-                foreach (var message in Received.ToArray())
+                foreach (var message in Received.Skip(since).ToArray())
                     if (message.GetProperty("typeName").GetString() == typeName && (match == null || match(message)))
                         return message;
                 await Task.Delay(50);

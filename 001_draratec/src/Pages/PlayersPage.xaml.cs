@@ -17,6 +17,9 @@ namespace draratec.Pages
             InitializeComponent();
 
             Settings.GameMode = "single";
+            // A role is given only by a Found or Created reply, so an earlier private match's role
+            // does not carry into a single game.
+            Settings.Role = string.Empty;
 
             if (Settings.HasTutorial && string.IsNullOrEmpty(Settings.InvitedRoomId))
             {
