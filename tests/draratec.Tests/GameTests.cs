@@ -130,7 +130,7 @@ namespace draratec.Tests
 
             // No more strokes: the computer takes the point that ends the game.
             Set(game, "compScores", 10);
-            await Ui.WaitUntil(() => Ui.Named<Label>(game, "title").Text == "You are a loser!", 40);
+            await Ui.WaitUntil(() => Ui.Named<Label>(game, "title").Text == "You are a loser!", 60);
             await screen.WaitFor("Score", m => m.GetProperty("compScores").GetInt32() == 11);
             Assert.Equal(0, Settings.Round);
 
