@@ -64,13 +64,6 @@ namespace draratec.Tests
 
         static Task Leave(GamePage game) => Ui.On(() => game.GoHome());
 
-        static async Task Exit(GamePage game)
-        {
-            Ui.Answer(new Dictionary<string, bool> { { "Exit", true } });
-            await Ui.Back(game);
-            await Ui.WaitForPage<HomePage>();
-        }
-
         [Fact]
         public async Task TutorialTeachesEachRoundInOrderThenOpensPlayers()
         {
@@ -137,7 +130,7 @@ namespace draratec.Tests
             await Ui.WaitUntil(() => Ui.Named<Button>(game, "nextButton").IsVisible);
             await Ui.Tap(game, "Next >");
             await Ui.WaitUntil(() => Ui.Top() is GamePage next && next != game);
-            await Exit((GamePage)await Ui.On(() => Ui.Top()));
+            await Ui.Exit((GamePage)await Ui.On(() => Ui.Top()));
         }
 
         [Fact]
@@ -307,7 +300,7 @@ namespace draratec.Tests
 
             int sent = app.FromApp.Length;
             string room = Settings.RoomId;
-            await Exit(game);
+            await Ui.Exit(game);
             await app.WaitForApp("\"roomId\":\"" + room + "\",\"status\":9", since: sent);
             Assert.False(Accelerometer.IsMonitoring);
             Assert.All(Get<System.Timers.Timer[]>(game, "allTimers").Where(t => t != null), t => Assert.False(t.Enabled));

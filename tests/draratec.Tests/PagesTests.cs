@@ -225,9 +225,7 @@ namespace draratec.Tests
             Assert.Equal(("client", room), (Settings.Role, Settings.RoomId));
             await friend.WaitFor("ChatStatus", m => m.GetProperty("status").GetInt32() == (int)Status.Found);
             await app.WaitForApp("\"status\":11", 15, sent);
-            Ui.Answer(new Dictionary<string, bool> { { "Exit", true } });
-            await Ui.Back(game);
-            await Ui.WaitForPage<HomePage>();
+            await Ui.Exit(game);
         }
 
         [Fact]
@@ -304,9 +302,7 @@ namespace draratec.Tests
             await Ui.Tap(players, "Single");
             var game = await Ui.WaitForPage<GamePage>();
             await Ui.WaitUntil(() => Ui.Named<Label>(game, "compNameText").Text == Constants.ROUND_CONFIGS[2].CompName);
-            Ui.Answer(new Dictionary<string, bool> { { "Exit", true } });
-            await Ui.Back(game);
-            await Ui.WaitForPage<HomePage>();
+            await Ui.Exit(game);
         }
 
         [Fact]
@@ -325,9 +321,7 @@ namespace draratec.Tests
             Assert.Equal((await other.WaitFor("ChatStatus")).GetProperty("roomId").GetString(), Settings.RoomId);
             // The host's match starts 6 s after the page opens, and leaving before that does not stop it.
             await other.WaitFor("GameConfig");
-            Ui.Answer(new Dictionary<string, bool> { { "Exit", true } });
-            await Ui.Back(game);
-            await Ui.WaitForPage<HomePage>();
+            await Ui.Exit(game);
             await other.WaitFor("ChatStatus", m => m.GetProperty("status").GetInt32() == (int)Status.Leave);
         }
 

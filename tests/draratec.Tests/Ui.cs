@@ -71,6 +71,16 @@ namespace draratec.Tests
             Forms.AnswerPrompt = prompt ?? Forms.DefaultPromptAnswer;
         }
 
+        /// <summary>
+        /// Back on a game, answered Yes, to HomePage.
+        /// </summary>
+        public static async Task Exit(Page game)
+        {
+            Answer(new Dictionary<string, bool> { { "Exit", true } });
+            await Back(game);
+            await WaitForPage<Pages.HomePage>();
+        }
+
         public static async Task Home(Dictionary<string, bool> alerts = null)
         {
             Answer(alerts ?? new Dictionary<string, bool>());
