@@ -140,9 +140,7 @@ namespace Xamarin.Forms
             var page = ((NavigationPage)sender).CurrentPage;
             if (e.PropertyName != nameof(NavigationPage.CurrentPage) || page == null)
                 return;
-            page.IsPlatformEnabled = true;
-            Print("[page] " + page.GetType().Name, null);
-            page.SendAppearing();
+            Show(page);
         }
 
         static void Print(string line, string title)

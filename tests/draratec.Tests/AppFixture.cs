@@ -123,6 +123,23 @@ namespace draratec.Tests
             return await Ui.WaitForPage<PlayersPage>();
         }
 
+        /// <summary>
+        /// The app looks for a Multiplayer match first and the other phone second, so the app is the
+        /// host of the private match that opens.
+        /// </summary>
+        public async Task<(GamePage game, Peer other)> HostMatch()
+        {
+            var players = await ToPlayers(tutorial: false);
+            int sent = FromApp.Length;
+            await Ui.Tap(players, "Multiplayer");
+            await WaitForApp("\"roomId\":null,\"status\":10", since: sent);
+            var other = await Peer.Connect();
+            await other.Send(new Models.ChatStatus { Status = Models.Status.Look });
+            var game = await Ui.WaitForPage<GamePage>();
+            await WaitForApp("\"status\":11", 15, sent);
+            return (game, other);
+        }
+
         public void Dispose()
         {
             quit.Cancel();

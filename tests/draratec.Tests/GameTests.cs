@@ -256,15 +256,9 @@ namespace draratec.Tests
         [Fact]
         public async Task PrivateMatchAsHostTakesTheClientsReturnsAndEndsWhenItLeaves()
         {
-            var players = await app.ToPlayers(tutorial: false);
-            int sent = app.FromApp.Length;
-            await Ui.Tap(players, "Multiplayer");
-            await app.WaitForApp("\"roomId\":null,\"status\":10", since: sent);
-            await using var client = await Peer.Connect();
-            await client.Send(new ChatStatus { Status = Status.Look });
-            var game = await Ui.WaitForPage<GamePage>(20);
+            var (game, client) = await app.HostMatch();
+            await using var _ = client;
             Assert.Equal("server", Settings.Role);
-            await app.WaitForApp("\"status\":11", 15, sent);
             string room = Settings.RoomId;
 
             await client.WaitFor("GameConfig", seconds: 15);

@@ -308,16 +308,9 @@ namespace draratec.Tests
         [Fact]
         public async Task MultiplayerPairsWithAnotherLooker()
         {
-            var players = await app.ToPlayers(tutorial: false);
-            int sent = app.FromApp.Length;
-            await Ui.Tap(players, "Multiplayer");
-            await app.WaitForApp("\"roomId\":null,\"status\":10", since: sent);
-            await using var other = await Peer.Connect();
-            await other.Send(new ChatStatus { Status = Status.Look });
-
-            var game = await Ui.WaitForPage<GamePage>();
+            var (game, other) = await app.HostMatch();
+            await using var _ = other;
             Assert.Equal(("private", "server"), (Settings.GameMode, Settings.Role));
-            await app.WaitForApp("\"status\":11", 15, sent);
             Assert.Equal((await other.WaitFor("ChatStatus")).GetProperty("roomId").GetString(), Settings.RoomId);
             // The host's match starts 6 s after the page opens, and leaving before that does not stop it.
             await other.WaitFor("GameConfig");
