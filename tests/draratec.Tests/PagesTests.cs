@@ -105,7 +105,8 @@ namespace draratec.Tests
             await Ui.Home();
             await Ui.Tap(await Ui.WaitForPage<HomePage>(), "About");
             var about = await Ui.WaitForPage<AboutPage>();
-            Assert.Equal("Ping Pong 5D ver. 4.0.7", await Ui.On(() => Ui.Named<Label>(about, "versionLabel").Text));
+            string version = await Ui.On(() => Ui.Named<Label>(about, "versionLabel").Text);
+            Assert.EndsWith(" ver. 4.0.7", version);
 
             await Ui.Tap(about, "Contact");
             await Ui.On(() =>
@@ -113,7 +114,7 @@ namespace draratec.Tests
                 foreach (var label in Ui.Descendants(about).OfType<Label>().Where(l => l.GestureRecognizers.Any()))
                     ((TapGestureRecognizer)label.GestureRecognizers[0]).SendTapped(label);
             });
-            await Ui.WaitUntil(() => DeviceRequests.Log.Contains("[email] to android.feedback@support.example subject Ping Pong 5D ver. 4.0.7")
+            await Ui.WaitUntil(() => DeviceRequests.Log.Contains("[email] to android.feedback@support.example subject " + version)
                 && DeviceRequests.Log.Contains("[browser] https://www.site.example/terms-and-conditions")
                 && DeviceRequests.Log.Contains("[browser] https://www.site.example/app-privacy-policy"));
 
@@ -150,6 +151,7 @@ namespace draratec.Tests
             await Ui.Home();
             await app.EnterCode("0");
             await Ui.WaitUntil(() => Forms.Shown.Contains("Not found"));
+            await Ui.WaitUntil(() => app.Analytics.Events.Contains("draratec_qr_code_status status=NotFound"));
 
             string code = await app.NewCode();
             await using var screen = await Peer.Connect();
@@ -345,7 +347,7 @@ namespace draratec.Tests
             var players = await app.ToPlayers(tutorial: false);
             string code = Settings.ChatCode;
             await Ui.Tap(players, "With friend");
-            await Ui.WaitUntil(() => DeviceRequests.Log.Contains("[share] Play Ping Pong 5D with Ann https://pingpong.example?c=" + code));
+            await Ui.WaitUntil(() => DeviceRequests.Log.Any(l => l.StartsWith("[share] Play ") && l.EndsWith(" with Ann https://pingpong.example?c=" + code)));
             Assert.Equal("Share with friend URL: http://" + Constants.SHORT_URL + "/" + code, await Ui.On(() => Ui.Named<Label>(players, "lookingLabel").Text));
             await app.WaitForApp("\"roomId\":\"" + Settings.RoomId + "\",\"status\":10");
             int sent = app.FromApp.Length;

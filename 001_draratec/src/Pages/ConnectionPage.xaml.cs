@@ -115,7 +115,7 @@ namespace draratec.Pages
                         break;
                 }
                 IFirebaseAnalyticsService analytics = DependencyService.Get<IFirebaseAnalyticsService>();
-                analytics?.LogEvent("draratec_qr_code_status", "status", status.ToString());
+                analytics?.LogEvent("draratec_qr_code_status", "status", status.Status.ToString());
             }
         }
 
