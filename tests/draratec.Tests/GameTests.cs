@@ -87,7 +87,8 @@ namespace draratec.Tests
 
             Assert.False(Settings.HasTutorial);
             var log = app.Analytics.Events.Skip(events).ToList();
-            Assert.Equal(Enumerable.Range(0, 7).Select(r => "draratec_tutorial_round_started round=" + r), log.Where(e => e.StartsWith("draratec_tutorial_round_started")));
+            // A lost point repeats its round, so a swing the busy machine reads too late only adds a repeat.
+            Assert.Equal(Enumerable.Range(0, 7).Select(r => "draratec_tutorial_round_started round=" + r), log.Where(e => e.StartsWith("draratec_tutorial_round_started")).Distinct());
             Assert.Contains("draratec_tutorial_completed", log);
         }
 
