@@ -52,12 +52,12 @@ namespace draratec
             {
                 // The else-if chain logs at most one retention event per start, and each event
                 // fires only once because its flag stays set.
-                if (Settings.LastAppStart.DayOfYear == DateTime.Now.DayOfYear && !Settings.Has0DayRetention)
+                if (Settings.LastAppStart.Date == DateTime.Now.Date && !Settings.Has0DayRetention)
                 {
                     Settings.Has0DayRetention = true;
                     analytics?.LogEvent("draratec_0_day_retention");
                 }
-                else if (Settings.LastAppStart.DayOfYear < DateTime.Now.DayOfYear && !Settings.Has1DayRetention)
+                else if (Settings.LastAppStart.Date < DateTime.Now.Date && !Settings.Has1DayRetention)
                 {
                     Settings.Has1DayRetention = true;
                     analytics?.LogEvent("draratec_1_day_retention");
@@ -166,16 +166,16 @@ namespace draratec
                 // update.
                 if (Device.RuntimePlatform == "Android" && !String.IsNullOrEmpty(msg.MinAllowedVersionAndroid))
                 {
-                    minVersion = "4.0.7".CompareTo(msg.MinAllowedVersionAndroid);
+                    minVersion = new Version("4.0.7").CompareTo(new Version(msg.MinAllowedVersionAndroid));
                 }
 
                 if (Device.RuntimePlatform == "iOS" && !String.IsNullOrEmpty(msg.MinAllowedVersionIos))
                 {
-                    minVersion = "4.0.7".CompareTo(msg.MinAllowedVersionIos);
+                    minVersion = new Version("4.0.7").CompareTo(new Version(msg.MinAllowedVersionIos));
                 }
 
-                // Negative when "4.0.7" sorts before the server minimum, e.g. a minimum of "4.0.8"
-                // opens UpdatePage.
+                // Negative when version 4.0.7 is below the server minimum, compared part by part as
+                // numbers, e.g. a minimum of "4.0.10" opens UpdatePage.
                 if (minVersion < 0)
                 {
                     // The handler may run off the UI thread, so MainPage is replaced through the

@@ -450,7 +450,7 @@ namespace draratec
                     try
                     {
                         Vibration.Vibrate();
-                        var duration = TimeSpan.FromSeconds(10);
+                        var duration = TimeSpan.FromMilliseconds(10);
                         Vibration.Vibrate(duration);
                     }
                     catch (FeatureNotSupportedException) // Feature not supported on device
@@ -539,8 +539,10 @@ namespace draratec
                     Settings.CompPoints++;
                     if (Settings.NumOfGames > Settings.CompPoints)
                     {
-                        // Move to next Game
-                        Application.Current.MainPage = new ChampionshipPage();
+                        // Move to next Game. This runs on a timer thread, so the old page's timers
+                        // are stopped here and the main page is replaced on the main thread.
+                        CancelAllTimers();
+                        Device.BeginInvokeOnMainThread(() => Application.Current.MainPage = new ChampionshipPage());
                     }
                 }
             }
@@ -609,10 +611,11 @@ namespace draratec
             {
                 if (mode == "champ")
                 {
-                    // A championship win is recorded and the bracket page replaces this one at
-                    // once.
+                    // A championship win is recorded and the bracket page replaces this one on the
+                    // main thread, as this runs on a timer thread; the old page's timers stop.
                     Settings.PlayerPoints++;
-                    Application.Current.MainPage = new ChampionshipPage();
+                    CancelAllTimers();
+                    Device.BeginInvokeOnMainThread(() => Application.Current.MainPage = new ChampionshipPage());
                 }
             }
 
@@ -685,7 +688,7 @@ namespace draratec
                 }
                 else if (tutorialRound == 4)
                 {
-                    servePosition = new Random().Next(2, 3);
+                    servePosition = new Random().Next(2, 4);
                 }
 
             }
@@ -695,7 +698,7 @@ namespace draratec
                 {
                     title.Text = "";
                 });
-                servePosition = new Random().Next(2, 3);
+                servePosition = new Random().Next(2, 4);
             }
 
             if (role != "client")
@@ -755,6 +758,7 @@ namespace draratec
                 title.Text = serveTitle;
             });
             ShowAnimatedPaddle(true);
+            playerSpeed = 0;
 
             allTimers[29] = new Timer(100);
             allTimers[29].AutoReset = true;
@@ -773,12 +777,12 @@ namespace draratec
                 }
                 else if (tutorialRound == 5)
                 {
-                    servePosition = new Random().Next(2, 3);
+                    servePosition = new Random().Next(2, 4);
                 }
             }
             else
             {
-                servePosition = new Random().Next(2, 3);
+                servePosition = new Random().Next(2, 4);
 
                 if (role != "client")
                 {

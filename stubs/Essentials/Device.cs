@@ -1,7 +1,7 @@
 // Stand-in for the device features of Xamarin.Essentials (no phone here): only the members the app
 // calls, with the package's signatures. Preferences live in memory; the accelerometer takes its
-// readings from Accelerometer.Feed; haptics, e-mail, browser, launcher and share print and record
-// what was asked.
+// readings from Accelerometer.Feed; haptics (none while HapticFeedback.IsSupported is false),
+// vibration, e-mail, browser, launcher and share print and record what was asked.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -112,7 +112,18 @@ namespace Xamarin.Essentials
 
     public static class HapticFeedback
     {
-        public static void Perform(HapticFeedbackType type = HapticFeedbackType.Click) => DeviceRequests.Record("[haptic] " + type);
+        /// <summary>
+        /// False stands for a device without haptic feedback, where Perform throws as the package
+        /// does there.
+        /// </summary>
+        public static bool IsSupported { get; set; } = true;
+
+        public static void Perform(HapticFeedbackType type = HapticFeedbackType.Click)
+        {
+            if (!IsSupported)
+                throw new FeatureNotSupportedException();
+            DeviceRequests.Record("[haptic] " + type);
+        }
     }
 
     public static class Vibration

@@ -108,6 +108,7 @@ namespace draratec.Tests
         public async Task SingleMatchAgainstTheComputerReachesTheScreen()
         {
             Settings.Round = 0;
+            Settings.Vibrate = true;
             var players = await app.ToPlayers(tutorial: false);
             await using var screen = await Peer.Connect();
             await screen.Send(new ChatStatus { RoomId = Settings.RoomId, Status = Status.Join });
@@ -116,10 +117,14 @@ namespace draratec.Tests
             var game = await Ui.WaitForPage<GamePage>();
             await screen.WaitFor("GameConfig", m => m.GetProperty("compName").GetString() == Constants.ROUND_CONFIGS[0].CompName);
 
-            // One rally: the player's stroke, then the computer's return.
+            // One rally: the player's stroke, a short vibration on a phone without haptics, then
+            // the computer's return.
+            HapticFeedback.IsSupported = false;
             await Swing(game);
             int seen = screen.Received.Count;
             await screen.WaitFor("Packet", m => m.GetProperty("state").GetString() == "compHit", since: seen);
+            HapticFeedback.IsSupported = true;
+            Assert.Contains("[vibration] vibrate 00:00:00.0100000", DeviceRequests.Log);
             Assert.Contains("play sounds/0.wav", app.Audio.Played);
 
             // No more strokes: the computer takes the point that ends the game.

@@ -73,8 +73,12 @@ namespace draratec.Tests
             Assert.Equal("no", Settings.IsOver13);
             Assert.Equal(new[] { "Right", "On", "No" }, await Ui.On(() => new[] { "handValueLabel", "haptickValueLabel", "over13ValueLabel" }.Select(n => Ui.Named<Label>(options, n).Text).ToArray()));
 
+            // The background drifts while the page shows and stops once it is left.
+            var background = Ui.Named<Image>(options, "background");
+            await Ui.WaitUntil(() => background.AnimationIsRunning("TranslateTo"));
             await Ui.Back(options);
             await Ui.WaitForPage<HomePage>();
+            await Ui.WaitUntil(() => !background.AnimationIsRunning("TranslateTo"), 2);
         }
 
         [Fact]

@@ -76,7 +76,8 @@ namespace draratec.Tests
                 await Task.Delay(500);
                 Assert.IsType<HomePage>(await Ui.On(() => Ui.Top()));
 
-                app.StartServer("4.0.8");
+                // Versions compare by number, so 4.0.10 is above 4.0.7.
+                app.StartServer("4.0.10");
                 var update = await Ui.WaitForPage<UpdatePage>(30);
                 Assert.True(await Ui.On(() => update.SendBackButtonPressed()));
                 Assert.Same(update, await Ui.On(() => Ui.Top()));

@@ -55,19 +55,40 @@ namespace draratec.Pages
             AnimateBackground();
         }
 
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            // The drift stops while the page is hidden, so it starts again when the page shows.
+            if (!isBackgroundAnimated)
+            {
+                AnimateBackground();
+            }
+        }
+
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            isBackgroundAnimated = false;
+            background.CancelAnimations();
+        }
+
         private void AnimateBackground()
         {
+            isBackgroundAnimated = true;
             Device.BeginInvokeOnMainThread(async () =>
             {
                 // Scaling to 2.1 first makes the image wider than the screen, so the ±200 drift
                 // below never exposes an edge.
                 await background.ScaleTo(2.1, 0);
-                // Loops for the life of the page; each leg takes 10 seconds, so a full sweep right
-                // and left is 20 seconds.
-                while (true)
+                // Loops while the page shows; each leg takes 10 seconds, so a full sweep right and
+                // left is 20 seconds. Hiding the page cancels the leg under way and starts no other.
+                while (isBackgroundAnimated)
                 {
                     await background.TranslateTo(200, 0, 10000);
-                    await background.TranslateTo(-200, 0, 10000);
+                    if (isBackgroundAnimated)
+                    {
+                        await background.TranslateTo(-200, 0, 10000);
+                    }
                 }
             });
         }
@@ -146,5 +167,7 @@ namespace draratec.Pages
                 }
             });
         }
+
+        bool isBackgroundAnimated;
     }
 }

@@ -150,17 +150,21 @@ namespace draratec.Pages
         }
 
         /// <summary>
-        /// Recursive polling loop: each pass waits 5 seconds, sends one Look request, then calls
-        /// itself; it only stops once looking is cleared by the try limit, Cancel, Back, or a
-        /// ChatStatus reply. With 179 tries this keeps polling for about 15 minutes, with 5 tries
-        /// about 25 seconds.
+        /// Recursive polling loop: each pass waits 5 seconds, sends one Look request if still
+        /// looking, then calls itself; it only stops once looking is cleared by the try limit,
+        /// Cancel, Back, or a ChatStatus reply. With 179 tries this keeps polling for about 15
+        /// minutes, with 5 tries about 25 seconds.
         /// </summary>
         private async Task LookForGames(string roomId, int tries)
         {
             if (looking)
             {
                 await Task.Delay(5000);
-                App.Socket.EmitMessage(new ChatStatus { RoomId = string.IsNullOrEmpty(roomId) ? null : roomId, Status = Status.Look });
+                // Cancel, Back or a reply during the wait ends the search, so no Look follows it.
+                if (looking)
+                {
+                    App.Socket.EmitMessage(new ChatStatus { RoomId = string.IsNullOrEmpty(roomId) ? null : roomId, Status = Status.Look });
+                }
                 lookingTries++;
 
                 if(lookingTries >= tries)

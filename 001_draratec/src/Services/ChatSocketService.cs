@@ -39,23 +39,19 @@ namespace draratec.Services
             socket.On("message", (response) =>
             {
                 String message = response.GetValue<string>();
-                // Raised without a null check, so a message arriving before anyone subscribes
-                // throws inside the socket callback.
-                OnMessageHandler(this, message);
+                OnMessage(message);
             });
 
             // Socket Connected
             this.socket.OnConnected += (sender, e) =>
             {
-                // Also invoked directly; connecting with no subscriber throws.
-                OnConnectedHandler(this, e);
+                OnConnected(e);
             };
 
             // Socket Disconnected
             this.socket.OnDisconnected += (sender, e) =>
             {
-                // Also invoked directly; disconnecting with no subscriber throws.
-                OnDisconnectedHandler(this, e);
+                OnDisconnected(e);
             };
         }
 

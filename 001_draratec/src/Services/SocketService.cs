@@ -52,8 +52,7 @@ namespace draratec.Services
             {
                 // Reads the first argument as a string; a non-string payload fails here.
                 String message = response.GetValue<string>();
-                // Raised without a null check, so a message with no subscriber throws.
-                OnMessageHandler(this, message);
+                OnMessage(message);
             });
         }
 
