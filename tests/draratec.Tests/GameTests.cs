@@ -59,7 +59,10 @@ namespace draratec.Tests
             Settings.GameMode = "single";
             Settings.Role = string.Empty;
             Settings.HasTutorial = false;
-            return await Ui.On(() => new GamePage(Constants.ROUND_CONFIGS[Settings.Round]));
+            var game = await Ui.On(() => new GamePage(Constants.ROUND_CONFIGS[Settings.Round]));
+            // The page clears its scores on the main loop after it is built; a test sets them after.
+            await Ui.On(() => { });
+            return game;
         }
 
         static Task Leave(GamePage game) => Ui.On(() => game.GoHome());
