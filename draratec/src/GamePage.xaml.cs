@@ -171,7 +171,7 @@ namespace draratec
             // A reconnect sends the room join again through Socket_OnConnected.
             App.Socket.socket.OnConnected += Socket_OnConnected;
 
-            var dialpad = DependencyService.Get<IFirebaseAnalyticsService>();
+            var analytics = DependencyService.Get<IFirebaseAnalyticsService>();
             var properties = new Dictionary<string, string>();
 
             if (isLefthander)
@@ -192,11 +192,11 @@ namespace draratec
 
             if (isTutorial)
             {
-                dialpad?.LogEvent("draratec_start_tutorial", properties);
+                analytics?.LogEvent("draratec_start_tutorial", properties);
             }
             else
             {
-                dialpad?.LogEvent("draratec_start_match", properties);
+                analytics?.LogEvent("draratec_start_match", properties);
             }
         }
 
@@ -957,8 +957,7 @@ namespace draratec
                     // Round 6 is past the last lesson, so the tutorial is closed here.
                     SkipTutorial();
 
-                    var analytics_ = DependencyService.Get<IFirebaseAnalyticsService>();
-                    analytics_?.LogEvent("draratec_tutorial_completed");
+                    analytics?.LogEvent("draratec_tutorial_completed");
                 }
             }
             else
@@ -2500,8 +2499,8 @@ namespace draratec
 
         private void SkipButton_Clicked(object sender, EventArgs e)
         {
-            var analytics_ = DependencyService.Get<IFirebaseAnalyticsService>();
-            analytics_?.LogEvent("draratec_skiptutorial_clicked");
+            var analytics = DependencyService.Get<IFirebaseAnalyticsService>();
+            analytics?.LogEvent("draratec_skiptutorial_clicked");
 
             // Leaves the tutorial's game as Next and Back leave theirs, so no serve or swing goes on
             // behind PlayersPage.
