@@ -48,7 +48,7 @@ namespace draratec
         int hitPosition;
         int servePosition;
         readonly string mode;
-        int winProbability;
+        int compHitsLeft;
         int gameSpeed;
         int playerSpeed;
         bool attackSucceeds;
@@ -968,7 +968,7 @@ namespace draratec
                     // Number of computer returns this point, drawn from [NumOfHits[0],
                     // NumOfHits[1]). Each player return subtracts one, and the computer keeps
                     // returning only while it is above zero.
-                    winProbability = roundConfig.NumOfHits[0] + new Random().Next(roundConfig.NumOfHits[1] - roundConfig.NumOfHits[0]);
+                    compHitsLeft = roundConfig.NumOfHits[0] + new Random().Next(roundConfig.NumOfHits[1] - roundConfig.NumOfHits[0]);
                 }
 
                 // From 10-10 on, isDeuce stays set for the rest of the game, and the serve
@@ -1605,7 +1605,7 @@ namespace draratec
                             allTimers[3].Start();
                         }
                     }
-                    else if (winProbability > 0)
+                    else if (compHitsLeft > 0)
                     {
                         // Each computer return picks a fresh ball speed from the round's range.
                         gameSpeed = roundConfig.BallSpeed[0] + new Random().Next(roundConfig.BallSpeed[1] - roundConfig.BallSpeed[0]);
@@ -1748,7 +1748,7 @@ namespace draratec
 
                             if (mode != "private")
                             {
-                                winProbability--;
+                                compHitsLeft--;
                             }
 
                             hitsReturn = true;
@@ -1873,7 +1873,7 @@ namespace draratec
 
                             if (mode != "private")
                             {
-                                winProbability--;
+                                compHitsLeft--;
                             }
 
                             hitsReturn = true;
