@@ -751,11 +751,10 @@ namespace draratec
         private void PlayerServe(string actualState)
         {
             playerLock = false;
-            string serveTitle = "You serve!";
 
             Device.BeginInvokeOnMainThread(() =>
             {
-                title.Text = serveTitle;
+                title.Text = "You serve!";
             });
             ShowAnimatedPaddle(true);
             playerSpeed = 0;
@@ -1376,8 +1375,6 @@ namespace draratec
 
         private void CompHits(string actualState)
         {
-            string hitTitle;
-
             if (mode != "private")
             {
                 // Against the computer the hit interval is kept within 300..500 ms. For example
@@ -1470,23 +1467,19 @@ namespace draratec
                 {
                     if (isTutorial)
                     {
-                        hitTitle = "";
-
                         if (tutorialRound == 2)
                         {
-                            hitTitle = "You hit a forehand!";
                             Device.BeginInvokeOnMainThread(() =>
                             {
-                                title.Text = hitTitle;
+                                title.Text = "You hit a forehand!";
                             });
                             position = 3;
                         }
                         else if (tutorialRound == 3)
                         {
-                            hitTitle = "You hit a backhand!";
                             Device.BeginInvokeOnMainThread(() =>
                             {
-                                title.Text = hitTitle;
+                                title.Text = "You hit a backhand!";
                             });
                             position = 2;
                         }
