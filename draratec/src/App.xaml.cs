@@ -146,9 +146,9 @@ namespace draratec
         {
             // Read once only to get TypeName, then read again as the concrete type. Unknown type
             // names are ignored.
-            var messsageType = JsonSerializer.Deserialize<Message>(e);
+            var message = JsonSerializer.Deserialize<Message>(e);
 
-            if (messsageType.TypeName == "AuthToken")
+            if (message.TypeName == "AuthToken")
             {
                 var msg = JsonSerializer.Deserialize<AuthToken>(e);
                 // Disconnect before swapping the token so the reconnect uses the new one.
@@ -156,7 +156,7 @@ namespace draratec
                 Socket.SetToken(msg.Token);
                 Socket.Connect();
             }
-            else if (messsageType.TypeName == "ServerConfig")
+            else if (message.TypeName == "ServerConfig")
             {
                 var msg = JsonSerializer.Deserialize<ServerConfig>(e);
 
@@ -187,7 +187,7 @@ namespace draratec
                     return;
                 }
             }
-            else if (messsageType.TypeName == "Info")
+            else if (message.TypeName == "Info")
             {
                 var msg = JsonSerializer.Deserialize<Info>(e);
                 var dict = new Dictionary<string, string>();
