@@ -166,15 +166,15 @@ namespace draratec
                 // update.
                 if (Device.RuntimePlatform == "Android" && !String.IsNullOrEmpty(msg.MinAllowedVersionAndroid))
                 {
-                    minVersion = new Version("4.0.7").CompareTo(new Version(msg.MinAllowedVersionAndroid));
+                    minVersion = new Version(Constants.VERSION).CompareTo(new Version(msg.MinAllowedVersionAndroid));
                 }
 
                 if (Device.RuntimePlatform == "iOS" && !String.IsNullOrEmpty(msg.MinAllowedVersionIos))
                 {
-                    minVersion = new Version("4.0.7").CompareTo(new Version(msg.MinAllowedVersionIos));
+                    minVersion = new Version(Constants.VERSION).CompareTo(new Version(msg.MinAllowedVersionIos));
                 }
 
-                // Negative when version 4.0.7 is below the server minimum, compared part by part as
+                // Negative when this version is below the server minimum, compared part by part as
                 // numbers, e.g. a minimum of "4.0.10" opens UpdatePage.
                 if (minVersion < 0)
                 {

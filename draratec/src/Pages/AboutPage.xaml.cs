@@ -13,7 +13,7 @@ namespace draratec.Pages
         {
             InitializeComponent();
             // The version text is repeated as the mail subject below; keep both in step.
-            versionLabel.Text = "Ping Pong 5D ver. 4.0.7";
+            versionLabel.Text = "Ping Pong 5D ver. " + Constants.VERSION;
         }
         /// <summary>
         /// Returning true stops the default back handling; the page always pops to the root instead
@@ -52,7 +52,7 @@ namespace draratec.Pages
                 var message = new EmailMessage
                 {
                     To = s,
-                    Subject = "Ping Pong 5D ver. 4.0.7",
+                    Subject = "Ping Pong 5D ver. " + Constants.VERSION,
                 };
                 await Email.ComposeAsync(message);
             }

@@ -12,7 +12,7 @@ namespace draratec.Pages
         {
             InitializeComponent();
 
-            updateLabel.Text = "This version 4.0.7 is outdated. Please update Ping Pong 5D to latest version.";
+            updateLabel.Text = "This version " + Constants.VERSION + " is outdated. Please update Ping Pong 5D to latest version.";
         }
 
         async void Button_Clicked(object sender, EventArgs e)
