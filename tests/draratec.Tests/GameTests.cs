@@ -13,7 +13,7 @@ using Xunit;
 namespace draratec.Tests
 {
     /// <summary>
-    /// J21-J24: the game, played through the accelerometer with the page's own timers; the rules it
+    /// The game, played through the accelerometer with the page's own timers; the rules it
     /// rests on, read and set through its fields.
     /// </summary>
     [Collection("app")]

@@ -13,7 +13,7 @@ using Xunit;
 namespace draratec.Tests
 {
     /// <summary>
-    /// J6-J20: the menu, lobby and settings pages, and the socket services.
+    /// The menu, lobby and settings pages, and the socket services.
     /// </summary>
     [Collection("app")]
     public class PagesTests

@@ -11,7 +11,7 @@ using Xunit;
 namespace draratec.Tests
 {
     /// <summary>
-    /// J1-J5: the start and the server's messages to the app.
+    /// The start and the server's messages to the app.
     /// </summary>
     [Collection("app")]
     public class StartTests
