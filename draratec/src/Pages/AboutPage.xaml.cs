@@ -35,23 +35,23 @@ namespace draratec.Pages
 
         async void Contact_Clicked(object sender, System.EventArgs e)
         {
-            List<string> s = new List<string>();
+            List<string> recipients = new List<string>();
             // On any platform other than iOS or Android the list stays empty, so the mail composer
             // opens with no recipient.
             if (Device.RuntimePlatform == "iOS")
             {
-                s.Add("ios.feedback@support.example");
+                recipients.Add("ios.feedback@support.example");
             }
             else if (Device.RuntimePlatform == "Android")
             {
-                s.Add("android.feedback@support.example");
+                recipients.Add("android.feedback@support.example");
             }
 
             try
             {
                 var message = new EmailMessage
                 {
-                    To = s,
+                    To = recipients,
                     Subject = "Ping Pong 5D ver. " + Constants.VERSION,
                 };
                 await Email.ComposeAsync(message);
